@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using IMAPI2FS;
 using IMAPI2;
 using Microsoft.Win32;
@@ -38,6 +39,44 @@ namespace BWBurnCD
             int nDefault,
             string lpFileName
             );
+
+        /// <summary>
+        /// Burns each file of BWfilesToAdd, from the current folder, to the first disc recorder.
+        /// With -v it prints messages for a person and pauses at the end; else only percentages.
+        /// </summary>
+        static int Main(string[] args)
+        {
+            ShowOnlyPercent = Array.IndexOf(args, "-v") < 0;
+            int result = 0;
+            try
+            {
+                MsftDiscMaster2 discMaster = new MsftDiscMaster2();
+                MsftDiscRecorder2 recorder = new MsftDiscRecorder2();
+                recorder.InitializeDiscRecorder(discMaster[0]);
+                MsftFileSystemImage image = new MsftFileSystemImage();
+                image.FileSystemsToCreate = (FsiFileSystems)(FsiFileSystemISO9660 | FsiFileSystemJoliet);
+                foreach (string file in BWfilesToAdd)
+                {
+                    ConsoleWriteLine("Adding " + file);
+                    image.Root.AddFile(file, File.OpenRead(file));
+                }
+                MsftDiscFormat2Data dataWriter = new MsftDiscFormat2Data();
+                dataWriter.Recorder = recorder;
+                dataWriter.ClientName = "BWBurnCD";
+                dataWriter.Update += ShowOnlyPercent ? dataWriter_UpdatePercent : dataWriter_Update;
+                dataWriter.Write(image.CreateResultImage().ImageStream);
+            }
+            catch (Exception e)
+            {
+                ConsoleWriteLine("Error: " + e.Message);
+                result = -1;
+            }
+            if (!ShowOnlyPercent)
+            {
+                SystemPause();
+            }
+            return result;
+        }
 
         private static void dataWriter_UpdatePercent(object @object, dynamic progress)
         {
