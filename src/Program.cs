@@ -88,13 +88,13 @@ namespace BWBurnCD
                 if (curAction == 4)
                 {
                     dynamic sectorCount = progress.SectorCount;
-                    dynamic lastLba = progress.StartLba;
+                    dynamic startLba = progress.StartLba;
                     dynamic writtenLba = progress.LastWrittenLba;
                     // Subtracting StartLba gives the sectors written so far in this pass.
                     // Converting to decimal avoids integer division, which would give 0 until the
                     // very end. For example, StartLba 0, LastWrittenLba 150 and SectorCount 600
                     // give 0.25, which prints as 25.
-                    dynamic writtenLbaDec = Convert.ToDecimal(writtenLba - lastLba);
+                    dynamic writtenLbaDec = Convert.ToDecimal(writtenLba - startLba);
                     dynamic sectorCountDec = Convert.ToDecimal(sectorCount);
                     dynamic complete2 = writtenLbaDec / sectorCountDec * 100;
                     // The "0" format rounds to a whole number and adds no percent sign, so each
@@ -136,9 +136,9 @@ namespace BWBurnCD
                     case 4:
                         {
                             dynamic sectorCount = progress.SectorCount;
-                            dynamic lastLba = progress.StartLba;
+                            dynamic startLba = progress.StartLba;
                             dynamic writtenLba = progress.LastWrittenLba;
-                            dynamic writtenLbaDec = Convert.ToDecimal(writtenLba - lastLba);
+                            dynamic writtenLbaDec = Convert.ToDecimal(writtenLba - startLba);
                             dynamic sectorCountDec = Convert.ToDecimal(sectorCount);
                             dynamic completePercent = FormatPercent(writtenLbaDec / sectorCountDec);
                             Console.WriteLine("Progress:  " + completePercent + "  " + text);
