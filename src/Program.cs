@@ -96,10 +96,10 @@ namespace BWBurnCD
                     // give 0.25, which prints as 25.
                     dynamic writtenLbaDec = Convert.ToDecimal(writtenLba - startLba);
                     dynamic sectorCountDec = Convert.ToDecimal(sectorCount);
-                    dynamic complete2 = writtenLbaDec / sectorCountDec * 100;
+                    dynamic completePercent = writtenLbaDec / sectorCountDec * 100;
                     // The "0" format rounds to a whole number and adds no percent sign, so each
                     // update is a bare number on its own line.
-                    Console.WriteLine(complete2.ToString("0"));
+                    Console.WriteLine(completePercent.ToString("0"));
                 }
             }
             catch (Exception unexpected)
